@@ -41,8 +41,8 @@ internal static class SelfTest
       await Task.Delay(1500);
       log.AppendLine("trial: " + (await Licensing.Run(core, "trial") ?? "started"));
       core.Command("newSession", new { name = "Самопроверка" });
-      core.AddPaths("camera", cam);
-      core.AddPaths("recorder", rec);
+      core.AddPaths("camera", [cam]);
+      core.AddPaths("recorder", [rec]);
       log.AppendLine($"devices: {core.Snap.Devices.Count}, cameras {core.Snap.CameraCount}, recorders {core.Snap.RecorderCount}, canStart {core.Snap.CanStart}");
       w.Show(0);
       await Task.Delay(800);
@@ -69,8 +69,8 @@ internal static class SelfTest
 
       var xml = Path.Combine(outDir, "Самопроверка.xml");
       var fcpxml = Path.Combine(outDir, "Самопроверка.fcpxml");
-      log.AppendLine("premiere: " + core.Command("exportTo", new { kind = "premiere", path = xml }).ToJsonString());
-      log.AppendLine("fcpxml: " + core.Command("exportTo", new { kind = "fcpxml", path = fcpxml }).ToJsonString());
+      log.AppendLine("premiere: " + core.Command("exportTo", new { format = "premiere", path = xml }).ToJsonString());
+      log.AppendLine("fcpxml: " + core.Command("exportTo", new { format = "fcpxml", path = fcpxml }).ToJsonString());
       log.AppendLine($"files: {File.Exists(xml)} {File.Exists(fcpxml)}");
       log.AppendLine("csv: " + core.Command("saveTable", new { path = Path.Combine(outDir, "Самопроверка.csv") }).ToJsonString());
 
@@ -84,7 +84,7 @@ internal static class SelfTest
       await Task.Delay(800);
       await Shot(w, Path.Combine(outDir, "5_help.png"));
 
-      log.AppendLine("log: " + string.Join(" | ", core.Log.Select(l => l.Text).TakeLast(6)));
+      log.AppendLine("log: " + string.Join(" | ", core.Log.Select(l => l.Line).TakeLast(6)));
       log.AppendLine("OK");
     }
     catch (Exception e)

@@ -166,9 +166,9 @@ public sealed class Sessions
 
   private void OpenFile()
   {
-    var paths = FileDialogs.Open(_w.Hwnd, Core.T("dlg_open_session"), allowMulti: false, folders: false,
-      defaultDir: Core.LastFolder("session"),
-      filters: (Core.T("filter_session"), "*.mss"), (Core.T("filter_all"), "*.*"));
+    var paths = FileDialogs.Open(_w.Hwnd, Core.T("dlg_open_session"), folder: false, multi: false,
+      folderOverride: Core.LastFolder("session"),
+      filters: new[] { (Core.T("filter_session"), "*.mss"), (Core.T("filter_all"), "*.*") });
     // An empty result means the picker was cancelled.
     if (paths.Count == 0) return;
     Core.RememberFile("session", paths[0]);

@@ -140,7 +140,7 @@ public sealed class SettingsPage : IPage {
 				Ui.Button(Core.T("upd_check"), async () => {
 					updLine.Text = Core.T("lic_working");
 					// The result is kept in a field so it survives the next rebuild of the page.
-					_updateText = await Updates.Check(Core, manual: true, onInfo: _w.ShowUpdate);
+					_updateText = await Updates.Check(Core, manual: true, found: _w.ShowUpdate);
 					updLine.Text = _updateText;
 				}))
 		);

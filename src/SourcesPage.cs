@@ -51,7 +51,7 @@ public sealed class SourcesPage : IPage
         _bar = new ProgressBar { Minimum = 0, Maximum = 1, Height = 6 };
         _progressText = Ui.Label("", 12, color: Ui.Dim);
         _ready = Ui.Label("", 12, color: Ui.Dim);
-        _start = Ui.Button("", () => { Core.Command("start"); Core.Refresh(); }, primary: true);
+        _start = Ui.Button("", () => { Core.Command("start"); Core.Refresh(); }, accent: true);
         _cancel = Ui.Button("", () => Core.Command("cancel"));
         // Ctrl+Enter starts the run through the Start button.
         _start.KeyboardAccelerators.Add(new KeyboardAccelerator { Key = VirtualKey.Enter, Modifiers = VirtualKeyModifiers.Control });

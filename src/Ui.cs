@@ -26,7 +26,7 @@ public static class Ui
     public static Microsoft.UI.Xaml.Media.Brush Text => Res("TextFillColorPrimaryBrush");
 
     public static TextBlock Label(string text, double size = 14, Windows.UI.Text.FontWeight? weight = null,
-        Microsoft.UI.Xaml.Media.Brush? color = null, bool wrap = false)
+        Microsoft.UI.Xaml.Media.Brush? color = null, bool wrap = false, bool italic = false)
     {
         var t = new TextBlock
         {
@@ -36,6 +36,7 @@ public static class Ui
         // effect.
         if (weight is { } w) t.FontWeight = w;
         if (color is not null) t.Foreground = color;
+        if (italic) t.FontStyle = Windows.UI.Text.FontStyle.Italic;
         t.TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap;
         // Ellipsis trimming applies only to unwrapped text; wrapped text grows in height instead.
         if (!wrap) t.TextTrimming = TextTrimming.CharacterEllipsis;
