@@ -122,8 +122,7 @@ sealed partial class Engine
     JsonObject Import(string path)
     {
         var doc = XDocument.Load(path);
-        var items = doc.Root!.Name == "fcpxml" ? ReadFcpxml(doc) : ReadPremiere(doc);
-        var rate = _frameRate;
+        var (rate, items) = doc.Root!.Name == "fcpxml" ? ReadFcpxml(doc) : ReadPremiere(doc);
         NewSession(Path.GetFileNameWithoutExtension(path));
         _frameRate = rate;
         // A camera's own sound in an audio track is not a recording.
@@ -153,12 +152,12 @@ sealed partial class Engine
         return [];
     }
 
-    List<Item> ReadPremiere(XDocument doc)
+    static (double Rate, List<Item> Items) ReadPremiere(XDocument doc)
     {
         var sequence = doc.Descendants("sequence").First();
         var rate = sequence.Element("rate")!;
         var timebase = (int)rate.Element("timebase")!;
-        _frameRate = (string?)rate.Element("ntsc") == "TRUE" ? timebase * 1000 / 1001.0 : timebase;
+        var fps = (string?)rate.Element("ntsc") == "TRUE" ? timebase * 1000 / 1001.0 : timebase;
         // A file written out once may be referred to later by its id alone.
         var urls = doc.Descendants("file").Where(f => f.Element("pathurl") != null)
             .GroupBy(f => (string?)f.Attribute("id") ?? "").ToDictionary(g => g.Key, g => (string)g.First().Element("pathurl")!);
@@ -173,20 +172,20 @@ sealed partial class Engine
                     var url = (string?)file?.Element("pathurl") ?? urls.GetValueOrDefault((string?)file?.Attribute("id") ?? "");
                     if (url == null) continue;
                     long start = (long)c.Element("start")!, end = (long)c.Element("end")!;
-                    items.Add(new Item(kind + t, kind == "audio", LocalPath(url), start / _frameRate, (end - start) / _frameRate));
+                    items.Add(new Item(kind + t, kind == "audio", LocalPath(url), start / fps, (end - start) / fps));
                 }
         }
-        return items;
+        return (fps, items);
     }
 
-    List<Item> ReadFcpxml(XDocument doc)
+    static (double Rate, List<Item> Items) ReadFcpxml(XDocument doc)
     {
         static double Seconds(XAttribute? a)
         {
             var s = ((string?)a ?? "0s").TrimEnd('s').Split('/');
             return double.Parse(s[0], Inv) / (s.Length > 1 ? double.Parse(s[1], Inv) : 1);
         }
-        _frameRate = Math.Round(1 / Seconds(doc.Descendants("format").First().Attribute("frameDuration")), 3);
+        var fps = Math.Round(1 / Seconds(doc.Descendants("format").First().Attribute("frameDuration")), 3);
         var sources = doc.Descendants("asset").ToDictionary(a => (string)a.Attribute("id")!,
             a => (string?)a.Attribute("src") ?? (string?)a.Element("media-rep")?.Attribute("src") ?? "");
         var items = new List<Item>();
@@ -199,6 +198,6 @@ sealed partial class Engine
                 : Seconds(parent.Attribute("offset")) + Seconds(c.Attribute("offset")) - Seconds(parent.Attribute("start"));
             items.Add(new Item("lane" + lane, lane < 0, new Uri(sources[(string)c.Attribute("ref")!]).LocalPath, at, Seconds(c.Attribute("duration"))));
         }
-        return items;
+        return (fps, items);
     }
 }
