@@ -184,7 +184,7 @@ sealed partial class Engine : IDisposable
         foreach (var (key, value) in change)
             if (_settings.ContainsKey(key)) _settings[key] = value?.DeepClone();
         File.WriteAllText(SettingsPath, _settings.ToJsonString());
-        LoadTexts();
+        if (change.ContainsKey("language")) LoadTexts();
         return [];
     }
 
@@ -238,8 +238,7 @@ sealed partial class Engine : IDisposable
         return [];
     }
 
-    static bool IsMedia(string path) =>
-        VideoExt.Contains(Path.GetExtension(path).ToLowerInvariant()) || AudioExt.Contains(Path.GetExtension(path).ToLowerInvariant());
+    static bool IsMedia(string path) => Path.GetExtension(path).ToLowerInvariant() is var ext && (VideoExt.Contains(ext) || AudioExt.Contains(ext));
 
     static string KindOf(IEnumerable<string> files) =>
         files.All(f => AudioExt.Contains(Path.GetExtension(f).ToLowerInvariant())) ? "recorder" : "camera";
@@ -291,14 +290,15 @@ sealed partial class Engine : IDisposable
     {
         var t = Current;
         var busy = _run != null;
+        int cameras = Enabled("camera").Count(), recorders = Enabled("recorder").Count();
         return new()
         {
             ["state"] = busy ? "running" : _state, ["busy"] = busy, ["hasResult"] = _timelines.Count > 0,
-            ["canStart"] = !busy && Enabled("camera").Any() && (Enabled("recorder").Any() || CamerasOnly),
+            ["canStart"] = !busy && cameras > 0 && (recorders > 0 || cameras >= 2),
             ["progress"] = _progress, ["progressText"] = _progressText, ["timeText"] = _timeText,
             ["currentRecorder"] = _current, ["camerasOnly"] = CamerasOnly, ["named"] = _file != null,
             ["hasAutoSave"] = File.Exists(AutoSavePath),
-            ["cameraCount"] = Enabled("camera").Count(), ["recorderCount"] = Enabled("recorder").Count(),
+            ["cameraCount"] = cameras, ["recorderCount"] = recorders,
             ["totalFiles"] = _devices.Sum(d => d.Files.Count),
             ["recorders"] = new JsonArray([.. (_timelines.Count > 0 ? _timelines.Select(x => x.Recorder) : References().Select(d => d.Label)).Select(n => (JsonNode)n)]),
             ["counts"] = new JsonObject
