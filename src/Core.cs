@@ -32,6 +32,7 @@ public sealed class Core : IDisposable
     /// </summary>
     readonly Native.Listener _listener;
     readonly DispatcherQueue _ui;
+    bool _disposed;
 
     public Snapshot Snap { get; private set; } = new();
     public List<Row> Rows { get; private set; } = [];
@@ -90,7 +91,7 @@ public sealed class Core : IDisposable
         _listener = (_, ev, ok, text, index) =>
         {
             var s = text != IntPtr.Zero ? Marshal.PtrToStringUTF8(text) ?? "" : "";
-            _ui.TryEnqueue(() => Handle(ev, ok != 0, s, index));
+            _ui.TryEnqueue(() => { if (!_disposed) Handle(ev, ok != 0, s, index); });
         };
         Native.mss_app_set_listener(_app, _listener, IntPtr.Zero);
         Player.Stopped += () => { Playing = ""; Changed?.Invoke(); };
@@ -106,9 +107,11 @@ public sealed class Core : IDisposable
     public void Dispose()
     {
         // Playback stops and the listener is cleared before the engine is destroyed, so no
-        // callback arrives for a freed handle.
+        // callback arrives for a freed handle, and events already queued for the UI thread are
+        // dropped rather than handled on it.
         Player.Stop();
         Native.mss_app_set_listener(_app, null, IntPtr.Zero);
+        _disposed = true;
         Native.mss_app_destroy(_app);
     }
 
