@@ -43,11 +43,11 @@ public sealed class HelpPage : IPage
         _body.Children.Clear();
         _body.Children.Add(Ui.Title(Core.T("help")));
 
-        var locale = Path.Combine(AppContext.BaseDirectory, "help", "guide." + Core.Settings.Language + ".md");
+        var guide = Path.Combine(AppContext.BaseDirectory, "help", "guide." + Core.Settings.Language + ".md");
         // A missing guide for the chosen language falls back to the Russian guide; if that is
         // missing too, the card renders empty.
-        if (!File.Exists(locale)) locale = Path.Combine(AppContext.BaseDirectory, "help", "guide.ru.md");
-        var md = File.Exists(locale) ? File.ReadAllText(locale) : "";
+        if (!File.Exists(guide)) guide = Path.Combine(AppContext.BaseDirectory, "help", "guide.ru.md");
+        var md = File.Exists(guide) ? File.ReadAllText(guide) : "";
         _body.Children.Add(Ui.Card(Markdown(md), new Thickness(20, 16, 20, 16)));
 
         var head = Ui.Label(Core.T("about"), 14, FontWeights.SemiBold, Ui.Dim);
@@ -63,11 +63,11 @@ public sealed class HelpPage : IPage
             Ui.Hint(Core.T("about_tagline")));
         var grid = Ui.Columns("110", "*");
         // Each call adds one auto-height row, so rows must be added in order starting at 0.
-        void pair(int row, string key, UIElement value)
+        void pair(int row, string key, FrameworkElement value)
         {
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             grid.Children.Add(Ui.At(Ui.Label(Core.T(key), 12, color: Ui.Dim), 0, row));
-            grid.Children.Add(Ui.At((FrameworkElement)value, 1, row));
+            grid.Children.Add(Ui.At(value, 1, row));
         }
         grid.RowSpacing = 6;
         pair(0, "about_version", new TextBlock { Text = Core.Version, FontFamily = Ui.Mono, FontSize = 12 });

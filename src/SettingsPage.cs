@@ -197,7 +197,7 @@ public sealed class SettingsPage : IPage {
 		g.Children.Add(Ui.At(Ui.Label(key.Length == 0 ? "" : Core.T(key), 14), 0, 0));
 		var box = Ui.Row(10, content);
 		box.VerticalAlignment = VerticalAlignment.Center;
-		g.Children.Add((UIElement)Ui.At(box, 1, 0));
+		g.Children.Add(Ui.At(box, 1, 0));
 		return g;
 	}
 
