@@ -178,13 +178,13 @@ public sealed class ResultsPage : IPage
             : Core.T("no_results");
 
         _warnings.Children.Clear();
-        foreach (var wtxt in s.Warnings)
-            _warnings.Children.Add(Ui.Label("⚠ " + wtxt, 12, color: Ui.Warn, wrap: true));
+        foreach (var warning in s.Warnings)
+            _warnings.Children.Add(Ui.Label("⚠ " + warning, 12, color: Ui.Warn, wrap: true));
         _warnScroll.Visibility = s.Warnings.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
         // Only the first line here.
-        var firstLine = (Core.Status ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        _status.Text = firstLine.Length > 0 ? firstLine[0] : "";
+        var lines = (Core.Status ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        _status.Text = lines.Length > 0 ? lines[0] : "";
         _status.MaxLines = 2;
         _status.TextTrimming = TextTrimming.CharacterEllipsis;
         _status.Foreground = Core.StatusOk ? Ui.Dim : Ui.Error;
@@ -342,14 +342,14 @@ public sealed class ResultsPage : IPage
         var editable = !string.IsNullOrEmpty(r.Position) && Core.Snap.State == "done";
         var open = _openRow == r.Index && editable;
         // Which candidate is currently in effect is found by comparing the row's position text to
-        // each candidate, so autoSelect is -1 when the position matches none of them, for example
+        // each candidate, so inEffect is -1 when the position matches none of them, for example
         // after a nudge or a typed position.
-        var autoSelect = r.Candidates.IndexOf(r.Position);
+        var inEffect = r.Candidates.IndexOf(r.Position);
         // Selection order: the user's pending pick wins, then the candidate in effect, then
         // AutoIndex clamped to 0. With no pick, candidates ["a","b"] and position "b", listening
         // is 1.
         var listening = _selection.TryGetValue(r.Index, out var sel)
-            ? sel : autoSelect is >= 0 ? autoSelect : Math.Max(r.AutoIndex, 0);
+            ? sel : inEffect is >= 0 ? inEffect : Math.Max(r.AutoIndex, 0);
 
         var line = Ui.Columns("Auto", "132", "78", "*", "Auto", "Auto", "Auto", "Auto", "Auto");
         line.Children.Add(Ui.At(new Microsoft.UI.Xaml.Shapes.Ellipse
@@ -380,7 +380,7 @@ public sealed class ResultsPage : IPage
                 var isAuto = i == r.AutoIndex;
                 // Outlined only when the selected chip differs from the one in effect, which marks
                 // a pick that has not been confirmed yet.
-                var isAvoided = i == listening && listening != autoSelect;
+                var isPending = i == listening && listening != inEffect;
                 var index = i;
                 var content = Ui.Row(4, new TextBlock
                 {
@@ -400,9 +400,9 @@ public sealed class ResultsPage : IPage
                 });
                 var chip = Ui.Tip(new Button { Content = content, Padding = new Thickness(8, 3, 8, 4) },
                     Core.T("variant_tip"));
-                if (i == autoSelect)
+                if (i == inEffect)
                     chip.Style = (Style)Application.Current.Resources["AccentButtonStyle"];
-                else if (isAvoided)
+                else if (isPending)
                 {
                     chip.BorderBrush = Ui.Accent;
                     chip.BorderThickness = new Thickness(2);
@@ -433,7 +433,7 @@ public sealed class ResultsPage : IPage
             }, Core.T("listen_tip")));
             // "Confirmed" appears only when the row was chosen and no different pick is pending;
             // any pending pick brings back the confirm button.
-            if (r.Chosen && listening == autoSelect)
+            if (r.Chosen && listening == inEffect)
                 chips.Children.Add(Ui.Label(Core.T("confirmed"), 12, color: Ui.Ok));
             else
                 chips.Children.Add(Ui.Button(Core.T("confirm"), () =>
@@ -445,7 +445,7 @@ public sealed class ResultsPage : IPage
                     // pending pick is dropped.
                     _selection.Remove(r.Index);
                     Core.Refresh();
-                }, listening != autoSelect, Core.T(listening != autoSelect ? "confirm_tip" : "confirm_auto_tip")));
+                }, listening != inEffect, Core.T(listening != inEffect ? "confirm_tip" : "confirm_auto_tip")));
             // Offered whenever the row has been edited, whichever candidate is selected.
             if (r.Edited)
                 chips.Children.Add(Ui.Button(Core.T("auto_choice"), () =>

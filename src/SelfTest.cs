@@ -58,8 +58,8 @@ internal static class SelfTest
       log.AppendLine("finished: " + (finished == done.Task ? done.Task.Result : "TIMEOUT"));
       await Task.Delay(1000);
 
-      var s2 = core.Snap;
-      log.AppendLine($"state {s2.State}, rows {core.Rows.Count}, placed {s2.Counts.Placed}, review {s2.Counts.Review}, not found {s2.Counts.NotFound}");
+      var snap = core.Snap;
+      log.AppendLine($"state {snap.State}, rows {core.Rows.Count}, placed {snap.Counts.Placed}, review {snap.Counts.Review}, not found {snap.Counts.NotFound}");
       foreach (var r in core.Rows.Take(10))
         log.AppendLine($"  {r.Camera} {r.FileName} {r.Decision} {r.Position} [{string.Join(", ", r.Candidates)}]");
 
